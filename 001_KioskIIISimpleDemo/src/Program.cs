@@ -1,0 +1,20 @@
+using System;
+using System.Windows.Forms;
+
+namespace KioskIII_Simple_Demo
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            // This must run before any window is created, or it throws InvalidOperationException.
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Form1());
+        }
+    }
+}
