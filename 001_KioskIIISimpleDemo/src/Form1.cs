@@ -565,7 +565,7 @@ namespace KioskIII_Simple_Demo
 
             string version = "";
 
-            RETURN_CODE result = IDT_KioskIII.SharedController.device_getFirmwareVersion(out version);
+            RETURN_CODE result = IDT_KioskIII.SharedController.device_getFirmwareVersion(ref version);
             if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 tbOutput.AppendText("Firmware Ver: " + version + "\r\n");
