@@ -29,6 +29,7 @@ public class Reader : IDisposable
     public string CardFile { get { return Path.Combine(Folder, "card.txt"); } }
     readonly List<Event> events = new List<Event>();
     readonly List<Process> processes = new List<Process>();
+    readonly List<FileStream> holders = new List<FileStream>();
 
     public Reader()
     {
@@ -44,13 +45,17 @@ public class Reader : IDisposable
         Assert.True(IDT_KioskIII.useSerialPort(Port));
     }
 
-    /// <summary>Starts socat with a pseudo-terminal linked as name in the folder, joined to the given address.</summary>
+    /// <summary>
+    /// Starts socat with a pseudo-terminal linked as name in the folder, joined to the given
+    /// address, and holds the terminal open so that socat outlives a program closing it.
+    /// </summary>
     public void StartPty(string name, string otherEnd)
     {
         string link = Path.Combine(Folder, name);
         processes.Add(Process.Start(new ProcessStartInfo("socat", "pty,link=" + link + ",raw,echo=0 " + otherEnd) { UseShellExecute = false }));
         for (int i = 0; i < 100 && !File.Exists(link); i++)
             Thread.Sleep(50);
+        holders.Add(new FileStream(link, FileMode.Open, FileAccess.Read));
     }
 
     public void ClearEvents()
@@ -78,6 +83,8 @@ public class Reader : IDisposable
     public void Dispose()
     {
         Profile.closeAllDevices();
+        foreach (FileStream holder in holders)
+            holder.Dispose();
         foreach (Process p in processes)
             if (!p.HasExited)
                 p.Kill();

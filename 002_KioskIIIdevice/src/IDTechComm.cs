@@ -31,6 +31,7 @@ namespace IDTechSDK
         readonly AutoResetEvent responseArrived = new AutoResetEvent(false);
         volatile bool waiting, closed, skipResponse, listenPaused;
         byte[] response;
+        readonly Thread reader;
 
         /// <summary>
         /// reportLength is 0 for a byte stream (serial); for USB HID each report is a report-ID
@@ -45,7 +46,7 @@ namespace IDTechSDK
             this.stream = stream;
             this.owner = owner;
             this.reportLength = reportLength;
-            Thread reader = new Thread(readLoop);
+            reader = new Thread(readLoop);
             reader.IsBackground = true;
             reader.Start();
         }
@@ -147,9 +148,12 @@ namespace IDTechSDK
             }
         }
 
+        /// <summary>The reader thread ends (within the serial read timeout) before the port is closed.</summary>
         public void close()
         {
             closed = true;
+            if (Thread.CurrentThread != reader)
+                reader.Join(1000);
             try
             {
                 if (owner != null)
