@@ -65,13 +65,13 @@ public class Reader : IDisposable
             events.Clear();
     }
 
-    public Event WaitFor(DeviceState state, int milliseconds = 5000)
+    public Event WaitFor(DeviceState state, int milliseconds = 5000, RETURN_CODE? code = null)
     {
         for (int waited = 0; waited < milliseconds; waited += 50)
         {
             lock (events)
             {
-                Event found = events.FirstOrDefault(e => e.State == state);
+                Event found = events.FirstOrDefault(e => e.State == state && (code == null || e.Code == code));
                 if (found != null)
                     return found;
             }

@@ -21,6 +21,8 @@ namespace IDTechSDK
 
         /// <summary>The key server of the symmetric key loading; setting KIOSKIII_RKI_URL.</summary>
         public static string RKI_URL = Environment.GetEnvironmentVariable("KIOSKIII_RKI_URL") ?? "https://rki.keyserver.example:8443/RKS_WebService/rest/rki/symmetric";
+        /// <summary>The key server of the legacy key loading, up to its steps; setting KIOSKIII_RKI_LEGACY_URL.</summary>
+        public static string RKI_LEGACY_URL = Environment.GetEnvironmentVariable("KIOSKIII_RKI_LEGACY_URL") ?? "https://rki.keyserver.example:8443/RKS_WebService/rest/rki/";
 
         public static string _ip = "";
         public static IDT_DEVICE_Types _deviceType = IDT_DEVICE_Types.IDT_DEVICE_NONE;

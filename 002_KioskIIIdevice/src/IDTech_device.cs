@@ -2152,7 +2152,14 @@ namespace KioskIII_device
         private static string postURL(string url)
         {
             WebClient wc = new WebClient();
-            return wc.DownloadString(url);
+            try
+            {
+                return wc.DownloadString(url);
+            }
+            catch (WebException)
+            {
+                return "{\"Result\":\"FAIL\",\"Error Code\":\"" + ((int)RETURN_CODE.RKI_INTERNAL_RKI_FAILURE).ToString("X") + "\"}";
+            }
         }
 
         public static RETURN_CODE device_SymmetricRKI()
@@ -2202,7 +2209,7 @@ namespace KioskIII_device
                 IDTechComm._lastResponse[18] = (byte)' ';
             }
             string type = Common.getHexStringFromBytes(IDTechComm._lastResponse);
-            string result = postURL(@"https://rki.keyserver.example:8443/RKS_WebService/rest/rki/authorize/" 
+            string result = postURL(IDT_Device.RKI_LEGACY_URL + "authorize/" 
                 + reply + "/" + type);
             string authReturnCode = getJsonValue(result, "Result");
             if (authReturnCode.ToUpper().StartsWith("FAIL"))
@@ -2222,7 +2229,7 @@ namespace KioskIII_device
                 return ret;
             }
             string returnCommand1 = Common.getHexStringFromBytes(IDTechComm._lastResponse);    // Reply Message 1
-            result = postURL(@"https://rki.keyserver.example:8443/RKS_WebService/rest/rki/step1/" + returnCommand1);
+            result = postURL(IDT_Device.RKI_LEGACY_URL + "step1/" + returnCommand1);
             string returnCode = getJsonValue(result, "Result");
             if (returnCode.ToUpper().StartsWith("FAIL"))
             {
@@ -2241,7 +2248,7 @@ namespace KioskIII_device
                 return ret;
             }
             string returnCommand2 = Common.getHexStringFromBytes(IDTechComm._lastResponse);   // Reply Message 2
-            result = postURL(@"https://rki.keyserver.example:8443/RKS_WebService/rest/rki/step2/" + reply + "/" + returnCommand2);
+            result = postURL(IDT_Device.RKI_LEGACY_URL + "step2/" + reply + "/" + returnCommand2);
             returnCode = getJsonValue(result, "Result");
             if (returnCode.ToUpper().StartsWith("FAIL"))
             {
@@ -2260,7 +2267,7 @@ namespace KioskIII_device
                 return ret;
             }
             string returnCommand3 = Common.getHexStringFromBytes(IDTechComm._lastResponse);
-            result = postURL(@"https://rki.keyserver.example:8443/RKS_WebService/rest/rki/step3/" + reply + "/" + returnCommand3);
+            result = postURL(IDT_Device.RKI_LEGACY_URL + "step3/" + reply + "/" + returnCommand3);
             returnCode = getJsonValue(result, "Result");
             if (returnCode.ToUpper().StartsWith("FAIL"))
             {
