@@ -2061,6 +2061,7 @@ namespace KioskIII_device
             byte[] data = new byte[raw.Length - (14 + i)];
             Array.Copy(raw, 14 + i, data, 0, data.Length);
             Dictionary<String, Dictionary<String, String>>[] tlvs = Common.processTLVByFFE4(data);
+            response = new byte[0][];
             if (tlvs.Count() > 0)
             {
                 response = new byte[tlvs.Count()][];
