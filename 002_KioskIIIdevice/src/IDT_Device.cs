@@ -417,10 +417,16 @@ namespace IDTechSDK
         /// <summary>Every AID record (03-05), each starting at its FFE4 group tag.</summary>
         public RETURN_CODE ctls_retrieveAIDList(ref byte[][] aids)
         {
+            return readRecords(0x05, ref aids);
+        }
+
+        /// <summary>Reads with 03-subCommand a list of records, each starting at its FFE4 group tag.</summary>
+        static RETURN_CODE readRecords(byte subCommand, ref byte[][] records)
+        {
             byte[] data = null;
-            RETURN_CODE ret = vivoCommand(0x03, 0x05, null, ref data);
+            RETURN_CODE ret = vivoCommand(0x03, subCommand, null, ref data);
             if (ret == RETURN_CODE.RETURN_CODE_SUCCESS)
-                aids = splitRecords(data, "FFE4");
+                records = splitRecords(data, "FFE4");
             return ret;
         }
 
@@ -433,11 +439,7 @@ namespace IDTechSDK
         /// <summary>Every configuration group (03-07), each starting at its FFE4 group tag.</summary>
         public RETURN_CODE ctls_getAllConfigurationGroups(ref byte[][] groups)
         {
-            byte[] data = null;
-            RETURN_CODE ret = vivoCommand(0x03, 0x07, null, ref data);
-            if (ret == RETURN_CODE.RETURN_CODE_SUCCESS)
-                groups = splitRecords(data, "FFE4");
-            return ret;
+            return readRecords(0x07, ref groups);
         }
 
         /// <summary>
