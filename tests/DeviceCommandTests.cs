@@ -100,12 +100,12 @@ public class DeviceCommandTests
         Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDT_KioskIII.SharedController.device_getMerchantRecord(1, ref record));
         Assert.Equal(99, record.Length);
         Assert.Equal(new byte[] { 1, 1 }, record.Take(2).ToArray());
-        Assert.Equal(KioskIII_deviceHash("YOUR_PASS_TYPE_ID"), Common.getHexStringFromBytes(record.Skip(2).Take(32).ToArray()));
+        Assert.Equal(sha256Hex("YOUR_PASS_TYPE_ID"), Common.getHexStringFromBytes(record.Skip(2).Take(32).ToArray()));
         Assert.Equal("https://pass.example", Encoding.ASCII.GetString(record, 35, record[34]));
         Assert.Equal(RETURN_CODE.RETURN_CODE_INVALID_INPUT, IDT_KioskIII.SharedController.device_getMerchantRecord(7, ref record));
     }
 
-    static string KioskIII_deviceHash(string text)
+    static string sha256Hex(string text)
     {
         using (var sha = System.Security.Cryptography.SHA256.Create())
             return Common.getHexStringFromBytes(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));

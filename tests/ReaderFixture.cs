@@ -88,6 +88,7 @@ public class Reader : IDisposable
         foreach (Process p in processes)
             if (!p.HasExited)
                 p.Kill();
+        Directory.Delete(Folder, true);
     }
 }
 
