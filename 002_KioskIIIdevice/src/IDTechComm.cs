@@ -29,7 +29,7 @@ namespace IDTechSDK
         readonly int reportLength;
         readonly object sendLock = new object();
         readonly AutoResetEvent responseArrived = new AutoResetEvent(false);
-        volatile bool waiting, closed, skipResponse, listenPaused;
+        volatile bool waiting, closed, skipResponse;
         byte[] response;
         readonly Thread reader;
 
@@ -56,7 +56,12 @@ namespace IDTechSDK
         public IDT_DEVICE_Types getDeviceType() { return deviceType; }
         public string getIP() { return ip; }
         public bool isListeningForEMV() { return transactionPending; }
-        public void pauseListen(bool pause) { listenPaused = pause; }
+
+        /// <summary>
+        /// Nothing to pause: the reader thread hands on only awaited responses and transaction
+        /// results, and frames the reader sends unasked are only reported as DATA_OUT.
+        /// </summary>
+        public void pauseListen(bool pause) { }
 
         public static IDTechComm currentComm(string ip)
         {
