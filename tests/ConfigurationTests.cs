@@ -10,7 +10,7 @@ public class ConfigurationTests
 
     public ConfigurationTests(Reader reader)
     {
-        Assert.True(IDT_KioskIII.useSerialPort(Reader.Port));
+        reader.Connect();
     }
 
     [Fact]

@@ -15,8 +15,7 @@ public class DeviceCommandTests
     public DeviceCommandTests(Reader reader)
     {
         this.reader = reader;
-        Assert.True(IDT_KioskIII.useSerialPort(Reader.Port));
-        reader.ClearEvents();
+        reader.Connect();
     }
 
     [Fact]

@@ -32,8 +32,7 @@ public class KeyLoadingTests : IClassFixture<KeyServers>
     public KeyLoadingTests(Reader reader, KeyServers servers)
     {
         this.reader = reader;
-        Assert.True(IDT_KioskIII.useSerialPort(Reader.Port));
-        reader.ClearEvents();
+        reader.Connect();
     }
 
     static void useServer(int port)

@@ -58,6 +58,13 @@ public class Reader : IDisposable
         holders.Add(new FileStream(link, FileMode.Open, FileAccess.Read));
     }
 
+    /// <summary>Connects the reader as the Serial radio does, and forgets the events so far.</summary>
+    public void Connect()
+    {
+        Assert.True(IDT_KioskIII.useSerialPort(Port));
+        ClearEvents();
+    }
+
     public void ClearEvents()
     {
         Thread.Sleep(200);

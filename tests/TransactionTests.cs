@@ -10,8 +10,7 @@ public class TransactionTests
     public TransactionTests(Reader reader)
     {
         this.reader = reader;
-        Assert.True(IDT_KioskIII.useSerialPort(Reader.Port));
-        reader.ClearEvents();
+        reader.Connect();
     }
 
     [Fact]

@@ -164,9 +164,10 @@ class KioskIIIDevice
                 respond(command, OK, null);
                 return;
             case 0x0400:
-                if (items(data).Count == 0)
+                List<KeyValuePair<string, byte[]>> settings = items(data);
+                if (settings.Count == 0)
                     break;
-                foreach (KeyValuePair<string, byte[]> item in items(data))
+                foreach (KeyValuePair<string, byte[]> item in settings)
                     terminal[item.Key] = item.Value;
                 respond(command, OK, null);
                 return;
