@@ -59,7 +59,7 @@ public class DeviceCommandTests
         Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDT_KioskIII.SharedController.device_pingDevice());
         byte[] response = null;
         Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDT_KioskIII.SharedController.device_sendVivoCommandP2(0x12, 0x01, new byte[0], ref response));
-        Assert.Equal(serial, Encoding.ASCII.GetString(response, 0, 15));
+        Assert.Equal(serial, Encoding.ASCII.GetString(response));
     }
 
     [Fact]

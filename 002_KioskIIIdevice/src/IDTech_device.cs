@@ -2976,7 +2976,7 @@ namespace KioskIII_device
             }
             if (data.Length > 16)
             {
-                response = new byte[data.Length - (14 + j)];
+                response = new byte[data.Length - (16 + j)];
                 Array.Copy(data, 14 + j, response, 0, response.Length);
             }
             return ret;
