@@ -19,7 +19,7 @@ namespace KioskIII_device
     class IDTech_device
     {
         private static string deviceType = "";
-        static byte[] firmwareFile = null;
+        byte[] firmwareFile = null;
         private static Assembly aIDTechPKI = null;
         private static Assembly aRKIUtility = null;
         private static Assembly aRKIWeb = null;
@@ -533,13 +533,13 @@ namespace KioskIII_device
             {
                 return Common.getIDGError(response[9], response[11 + i]);
             }
-            int recordLength = response.Length > 13 ? response[13] : -1;
-            if (!fitsResponse(response, 14, recordLength))
+            int recordLength = response.Length > 13 + i ? response[13 + i] : -1;
+            if (!fitsResponse(response, 14 + i, recordLength))
             {
                 return RETURN_CODE.RETURN_CODE_UNABLE_TO_PROCESS;
             }
             record = new byte[recordLength];
-            Array.Copy(response, 14, record, 0, record.Length);
+            Array.Copy(response, 14 + i, record, 0, record.Length);
             return ret;
         }
 
@@ -648,7 +648,7 @@ namespace KioskIII_device
                 }
                 byte[] ba = new byte[baLength];
                 Array.Copy(response, 15 + i, ba, 0, ba.Length);
-                IDTTransactionData.setTransactionAttributes(response[14], ref results, 0);
+                IDTTransactionData.setTransactionAttributes(response[14 + i], ref results, 0);
                 if (IDT_Device.allowEncrypt)
                 {
                     for (int x = 0; x < ba.Length; x++)
@@ -1001,7 +1001,7 @@ namespace KioskIII_device
             return ret;
         }
 
-        private static void updateFirmwareIDG()
+        private void updateFirmwareIDG()
         {
             IDTechComm comm = IDTechComm.currentComm("");
             string ip = IDT_Device._ip;
@@ -1465,7 +1465,7 @@ namespace KioskIII_device
             IDT_Device.disableCallbackMonitoring = false;
         }
 
-        private static void updateFirmwareNGA()
+        private void updateFirmwareNGA()
         {
             IDTechComm comm = IDTechComm.currentComm("");
             string ip = IDT_Device._ip;
@@ -2433,7 +2433,7 @@ namespace KioskIII_device
             int i = 0;
             if (response.Length > 8 && response[8] == 0x33)
                 i = 1;
-            if (response[11 + i] == (int)RETURN_CODE.RETURN_CODE_SUCCESS || response[11] == 'c')
+            if (response[11 + i] == (int)RETURN_CODE.RETURN_CODE_SUCCESS || response[11 + i] == 'c')
             {
                 ret = RETURN_CODE.RETURN_CODE_SUCCESS;
             }
@@ -3346,11 +3346,11 @@ namespace KioskIII_device
             }
             if (protocol == 1)
             { 
-                Common.makeCommand(cmd);
+                cmd = Common.getHexStringFromBytes(Common.makeCommand(cmd));
             }
             if (protocol == 2)
             {
-                Common.makeCommandITP(cmd);
+                cmd = Common.getHexStringFromBytes(Common.makeCommandITP(cmd));
             }
             return device_sendDataCommand_ext(cmd, false, ref response, timeout, noResponse);
         }
@@ -3397,9 +3397,9 @@ namespace KioskIII_device
                 {
                     return (RETURN_CODE)((tmp[1] << 8) + tmp[2]);
                 }
-                else if (tmp[3] != 0x06)
+                else if (tmp.Length < 4 || tmp[3] != 0x06)
                 {
-                    if (tmp.Length == 3 || tmp.Length == 6)
+                    if (tmp.Length == 6)
                     {
                         if (tmp[3] == 0x15)
                         {
@@ -3726,8 +3726,10 @@ namespace KioskIII_device
                  }
                  return blnRet;
              }
-             catch (Exception)
+             catch (Exception ex)
              {
+                 responselog = "Key request failed.   " + Environment.NewLine;
+                 responselog = responselog + "Error: " + ex.ToString();
              }
              return false;
          }
@@ -4333,13 +4335,15 @@ namespace KioskIII_device
             try
             {
                 System.Net.HttpWebRequest webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(IDT_Device.RKI_URL);
-                webRequest.ContentType = "application /json; charset=utf-8";
+                webRequest.ContentType = "application/json; charset=utf-8";
                 webRequest.Method = "POST";
                 byte[] byteArray = Encoding.UTF8.GetBytes(postData);
                 webRequest.ContentLength = byteArray.Length;
-                StreamWriter writer = new StreamWriter(webRequest.GetRequestStream());
-                writer.Write(postData);
-                writer.Flush();
+                using (StreamWriter writer = new StreamWriter(webRequest.GetRequestStream()))
+                {
+                    writer.Write(postData);
+                    writer.Flush();
+                }
                 using (var streamReader = new StreamReader(((System.Net.HttpWebResponse)(webRequest.GetResponse())).GetResponseStream()))
                 {
                     string result = streamReader.ReadToEnd().ToUpper();
