@@ -203,7 +203,7 @@ namespace IDTechSDK
 
         void received(byte[] frame)
         {
-            IDT_Device.raise(deviceType, DeviceState.DATA_OUT, frame, null, RETURN_CODE.RETURN_CODE_SUCCESS);
+            IDT_Device.raise(deviceType, DeviceState.DATA_OUT, (byte[])frame.Clone(), null, RETURN_CODE.RETURN_CODE_SUCCESS);
             if (frame[0] == 'V' && frame[10] == 0x02 && transactionPending)
             {
                 transactionPending = false;
