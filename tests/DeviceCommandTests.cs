@@ -87,6 +87,8 @@ public class DeviceCommandTests
         string ping = Common.getHexStringFromBytes(Common.grsiP2Command(0x18, 0x01));
         Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDT_KioskIII.SharedController.device_sendDataCommand(ping, true, ref response));
         Assert.Equal(0x18, response[10]);
+        response[10] = 0x3F;
+        Assert.Equal(0x18, reader.WaitFor(DeviceState.DATA_OUT).Data[10]);
         Assert.Equal(RETURN_CODE.RETURN_CODE_COMMAND_INVALID, IDT_KioskIII.SharedController.device_sendDataCommand("78460", false, ref response));
         Assert.Equal(RETURN_CODE.RETURN_CODE_IDG_UNKNOWN_COMMAND, IDT_KioskIII.SharedController.device_sendDataCommand(Common.getHexStringFromBytes(Common.grsiP2Command(0x77, 0x01)), false, ref response));
     }
@@ -118,7 +120,7 @@ public class DeviceCommandTests
     }
 
     [Fact]
-    public void ReplyErrors_BadCrcShortFrameAndSilence()
+    public void Replies_BadCrcShortFrameSilenceAndTheVariantHeader()
     {
         byte[] answer = null;
         int port = 8;
@@ -160,6 +162,15 @@ public class DeviceCommandTests
         Assert.NotNull(reader.WaitFor(DeviceState.COMMAND_TIMEOUT));
         answer = Common.grsiP2Command(0x29, 0x0B);
         Assert.Equal(RETURN_CODE.RETURN_CODE_IDG_COMMAND_NOT_ALLOWED, IDT_KioskIII.SharedController.device_getFirmwareVersion(ref version));
+
+        byte[] merchant = Enumerable.Range(0, 99).Select(b => (byte)b).ToArray(), record = null;
+        answer = Common.grsiP3Command(0x03, 0x00, merchant);
+        Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDT_KioskIII.SharedController.device_getMerchantRecord(1, ref record));
+        Assert.Equal(merchant, record);
+        answer = Common.grsiP3Command(0x03, 0x00, Common.getByteArray("01" + "9C0100" + "9F0306000000000000" + "9F0206000000000100"));
+        IDTTransactionData results = new IDTTransactionData();
+        Assert.Equal(RETURN_CODE.RETURN_CODE_SUCCESS, IDT_KioskIII.SharedController.device_getTransactionResults(ref results));
+        Assert.Equal(CAPTURE_CARD_TYPE.CTLS_EMV, results.captureCardType);
         answer = null;
         Assert.Equal(RETURN_CODE.RETURN_CODE_COMMAND_NO_RESPONSE, IDT_KioskIII.SharedController.device_pingDevice());
         Profile.closeDevice(IDT_DEVICE_Types.IDT_DEVICE_KIOSKIII, DEVICE_INTERFACE_Types.INTERFACE_SERIAL, "");
