@@ -102,8 +102,8 @@ namespace KioskIIIDemo
             if (formIsClosing)
                 return;
             // Invoke is synchronous, so the calling thread waits until the UI thread has handled
-            // the event and then returns. If Invoke throws, the exception is swallowed and
-            // execution falls through to handle the event on the calling thread.
+            // the event and then returns. If Invoke throws, the exception is swallowed and the
+            // event is dropped, so no control is touched from the calling thread.
             if (this.InvokeRequired)
             {
                 try
@@ -115,6 +115,7 @@ namespace KioskIIIDemo
                 }
                 catch
                 {
+                    return;
                 }
             }
 
@@ -623,7 +624,7 @@ namespace KioskIIIDemo
 
                 if (cardData.Event == EVENT_TRANSACTION_DATA_Types.TRANSACTION_EMV)
                 {
-                    if (cardData.isCTLS != 1 && cardData.captureEncryptType != CAPTURE_ENCRYPT_TYPE.CAPTURE_ENCRYPT_TYPE_AES)
+                    if (cardData.isCTLS != 1 && cardData.captureEncryptType != CAPTURE_ENCRYPT_TYPE.NONE)
                         test = test + "Capture Encrypt Type: " + (cardData.captureEncryptType == CAPTURE_ENCRYPT_TYPE.CAPTURE_ENCRYPT_TYPE_TDES ? "TDES" : "AES") + "\r\n";
 
                     // EMV result codes not listed here add no line.
@@ -873,10 +874,10 @@ namespace KioskIIIDemo
 
                 // Bytes outside 32 to 125 are replaced with 63 ('?') only after the hex line is
                 // written. The hex line therefore shows the bytes as received, and the ASCII line
-                // shows the substituted ones. The range excludes 126 ('~') as well, so the
-                // response 06 41 7E prints "?A?". The array is changed in place.
+                // shows the substituted ones, so the response 06 41 7E prints "?A~". The array
+                // is changed in place.
                 for (int i = 0; i < response.Length; i++)
-                    if (response[i] < 32 || response[i] > 125)
+                    if (response[i] < 32 || response[i] > 126)
                         response[i] = 63;
 
                 tbOutput.AppendText("Send Command Response ASCII: " + Encoding.UTF8.GetString(response) + "\r\n");
@@ -1600,7 +1601,13 @@ namespace KioskIIIDemo
         {
 
 
-            RETURN_CODE ret = IDT_KioskIII.SharedController.ctls_startTransaction(Convert.ToDouble(tbAmount.Text), 0d, 2, 0, 30, null);
+            double amount;
+            if (!double.TryParse(tbAmount.Text, out amount))
+            {
+                tbOutput.AppendText("Start CTLS failed: the amount is not a number\r\n");
+                return;
+            }
+            RETURN_CODE ret = IDT_KioskIII.SharedController.ctls_startTransaction(amount, 0d, 2, 0, 30, null);
 
             if (ret == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
