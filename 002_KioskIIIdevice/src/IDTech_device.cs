@@ -98,29 +98,29 @@ namespace KioskIII_device
                 return RETURN_CODE.RETURN_CODE_INVALID_ARGUMENT;
             }
             IDT_Device.setFWUpdateCallback(callback, ip);
-            byte[] m = File.ReadAllBytes(path);
-            if (m == null || m.Length == 0)
+            byte[] fileData = File.ReadAllBytes(path);
+            if (fileData == null || fileData.Length == 0)
             {
                 return RETURN_CODE.RETURN_CODE_INVALID_ARGUMENT;
             }
             if (type == 0)
             {
-                return _device_updateDeviceFirmware(m, ip, comm);
+                return _device_updateDeviceFirmware(fileData, ip, comm);
             }
             transferIP = ip;
             transferComm = comm;
             transferPath = path;
             transferType = IDT_Device.getDeviceType();
-            byte[] ret = null;
+            byte[] response = null;
 
-            byte[] test = new byte[0];
+            byte[] request = new byte[0];
 
             IDT_Device.sendFirmwareUpdateCallback(transferType, null,  RETURN_CODE.BL_RETURN_CODE_DOWNLOADING_FIRMWARE, transferIP);
-            if (test.Length < 2)
+            if (request.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_COMMAND_INVALID;
             }
-            RETURN_CODE rc = IDTechComm.sendCommand(test, ref ret, true, "");
+            RETURN_CODE rc = IDTechComm.sendCommand(request, ref response, true, "");
             if (rc != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
                 return rc;
@@ -293,9 +293,8 @@ namespace KioskIII_device
         {
             string hashString = "";
             byte[] bytes = Encoding.UTF8.GetBytes(text);
-            SHA256Managed hashstring = new SHA256Managed();
-            byte[] hash = hashstring.ComputeHash(bytes);
-            hashString = string.Empty;
+            SHA256Managed sha256 = new SHA256Managed();
+            byte[] hash = sha256.ComputeHash(bytes);
             foreach (byte x in hash)
             {
                 hashString += string.Format("{0:x2}", x);
@@ -307,8 +306,7 @@ namespace KioskIII_device
         {
             string productName = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).ProductName;
             string versionNumber = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            string DLL_version = productName + ", Version " + versionNumber + "\r\n";
-            return DLL_version;
+            return productName + ", Version " + versionNumber + "\r\n";
         }
 
      public static RETURN_CODE device_getBootloaderVersion(ref string version)
@@ -569,7 +567,7 @@ namespace KioskIII_device
             {
                 return Common.getIDGError(response[9], response[11 + i]);
             }
-            if ((response[12 + i] == (byte)0x00) && (response[13 + i] == (byte)0x00))
+            if (response[12 + i] == 0x00 && response[13 + i] == 0x00)
             {
                 return RETURN_CODE.RETURN_CODE_NO_TRANSACTION;
             }
@@ -577,7 +575,7 @@ namespace KioskIII_device
             {
                 return RETURN_CODE.RETURN_CODE_UNABLE_TO_PROCESS;
             }
-            if ((response[14+i] == (byte)0x00) || (response[14+i] > (byte)0x00 && response[15+i] == (byte)0x42))
+            if (response[14 + i] == 0x00 || (response[14 + i] > 0x00 && response[15 + i] == 0x42))
             {
                 int baLength = (response[12 + i] * 256) + response[13 + i];
                 if (baLength < 1 || !fitsResponse(response, 14 + i, baLength))
@@ -1876,7 +1874,6 @@ namespace KioskIII_device
         private void updateFirmware()
         {
             // Only works for IDG currently.
-            IDTechComm comm = fwComm;
             updateFirmwareIDG();
         }
 
@@ -2065,30 +2062,30 @@ namespace KioskIII_device
             if (tlvs.Count() > 0)
             {
                 response = new byte[tlvs.Count()][];
-                int i2 = 0;
+                int count = 0;
                 Dictionary<String, String> tlv = null;
                 foreach (Dictionary<String, Dictionary<String, String>> dict in tlvs)
                 {
                     if (dict.TryGetValue("unencrypted", out tlv))
                     {
-                        String value = null;
-                        String value2 = null;
-                        if (tlv.TryGetValue("9F06", out value2))
+                        String group = null;
+                        String aid = null;
+                        if (tlv.TryGetValue("9F06", out aid))
                         {
-                            tlv.TryGetValue("FFE4", out value);
-                            byte[] bb = Common.getByteArray("FFE401" + value + "9F0600" + value2);
-                            bb[6] = (byte)(value2.Length / 2);
-                            response[i2++] = bb;
+                            tlv.TryGetValue("FFE4", out group);
+                            byte[] bb = Common.getByteArray("FFE401" + group + "9F0600" + aid);
+                            bb[6] = (byte)(aid.Length / 2);
+                            response[count++] = bb;
                         }
                     }
                 }
-                byte[][] found = new byte[i2][];
-                for (int j = 0; j < i2; j++)
+                byte[][] found = new byte[count][];
+                for (int j = 0; j < count; j++)
                 {
                     found[j] = response[j];
                 }
-                response = new byte[i2][];
-                for (int j = 0; j < i2; j++)
+                response = new byte[count][];
+                for (int j = 0; j < count; j++)
                 {
                     response[j] = found[j];
                 }
@@ -3236,7 +3233,7 @@ namespace KioskIII_device
 
             status = new byte[response.Length-1];
             Array.Copy(response, 1, status, 0, response.Length - 1);
-            short keyCount = (short)status[1];
+            short keyCount = status[1];
             keyCount = (short)(keyCount << 8 & 0xff00 | status[0]);
             for (int i = 0; i < keyCount; i++)
             {
@@ -3359,8 +3356,7 @@ namespace KioskIII_device
         {
             byte[] tmp = new byte[1];
             byte[] block = new byte[1];
-            bool dataKeyRequired = true;
-            dataKeyRequired = calcLRC;
+            bool dataKeyRequired = calcLRC;
             if (cmd == null || cmd.Length == 0)
             {
                 return RETURN_CODE.RETURN_CODE_UNABLE_TO_PROCESS;
@@ -3435,7 +3431,7 @@ namespace KioskIII_device
             byte[] response2 = new byte[1];
             byte[] block = new byte[1];
             byte[] cmd = new byte[2 + functionID.Length];
-            cmd[0] = (byte)taskID;
+            cmd[0] = taskID;
             cmd[1] = 0x46;
             Array.Copy(functionID, 0, cmd, 2, functionID.Length);
             bool dataKeyRequired = true;
@@ -3474,11 +3470,6 @@ namespace KioskIII_device
                 return RETURN_CODE.RETURN_CODE_INVALID_INPUT;
             }
 
-            byte[] response = new byte[1];
-            byte[] block = new byte[1];
-            bool returnDataEncrypion = false;
-            bool dataKeyRequired = false;
-
             return IDT_Device.sharedController.ctls_activateTransaction(timeout, tags, false);
         }
 
@@ -3497,130 +3488,125 @@ namespace KioskIII_device
                 return RETURN_CODE.RETURN_CODE_INVALID_INPUT;
             }
 
-            byte[] response = new byte[1];
-            byte[] block = new byte[1];
-            bool returnDataEncrypion = false;
-            bool dataKeyRequired = false;
-
             return IDT_Device.sharedController.ctls_startTransaction(amount, amtOther, exponent, type, timeout, tags, false);
         }
 
         public static RETURN_CODE device_calibrateParameters(byte delta)
         {
-            byte[] response = new byte[1];
-            byte[] cmd = new byte[1] { delta };
+            byte[] request = new byte[1];
+            byte[] response = new byte[1] { delta };
             bool dataKeyRequired = false;
             RETURN_CODE ret = RETURN_CODE.RETURN_CODE_SUCCESS;
-            if (response.Length < 2)
+            if (request.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_COMMAND_INVALID;
             }
-            ret = IDTechComm.sendCommand(response, ref cmd, dataKeyRequired, 20000, "");
+            ret = IDTechComm.sendCommand(request, ref response, dataKeyRequired, 20000, "");
             int idx = 0;
-            if (cmd.Length > 8 && cmd[8] == 0x33)
+            if (response.Length > 8 && response[8] == 0x33)
                 idx = 1;
-            if (cmd.Length > 11 + idx && cmd[11 + idx] != 0)
+            if (response.Length > 11 + idx && response[11 + idx] != 0)
             {
-                return Common.getIDGError(cmd[9], cmd[11 + idx]);
+                return Common.getIDGError(response[9], response[11 + idx]);
             }            
             return ret;
         }    
 
         public static RETURN_CODE device_disBlueLED()
         {
+            byte[] request = new byte[1];
             byte[] response = new byte[1];
-            byte[] cmd = new byte[1];
             RETURN_CODE ret = RETURN_CODE.RETURN_CODE_SUCCESS;
-            if (response.Length < 2)
+            if (request.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_COMMAND_INVALID;
             }
-            ret = IDTechComm.sendCommand(response, ref cmd, true, "");
+            ret = IDTechComm.sendCommand(request, ref response, true, "");
             int idx = 0;
-            if (cmd.Length > 8 && cmd[8] == 0x33)
+            if (response.Length > 8 && response[8] == 0x33)
                 idx = 1;
-            if (cmd.Length > 11 + idx && cmd[11 + idx] != 0)
+            if (response.Length > 11 + idx && response[11 + idx] != 0)
             {
-                return Common.getIDGError(cmd[9], cmd[11 + idx]);
+                return Common.getIDGError(response[9], response[11 + idx]);
             }
             return ret;
         }
 
         public static RETURN_CODE device_enaBlueLED(byte[] dataCmd)
         {
+            byte[] request = new byte[1];
             byte[] response = new byte[1];
-            byte[] cmd = new byte[1];
 
             RETURN_CODE ret = RETURN_CODE.RETURN_CODE_SUCCESS;
-            if (response.Length < 2)
+            if (request.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_COMMAND_INVALID;
             }
-            ret = IDTechComm.sendCommand(response, ref cmd, true, "");
+            ret = IDTechComm.sendCommand(request, ref response, true, "");
             int idx = 0;
-            if (cmd.Length > 8 && cmd[8] == 0x33)
+            if (response.Length > 8 && response[8] == 0x33)
                 idx = 1;
-            if (cmd.Length > 11 + idx && cmd[11 + idx] != 0)
+            if (response.Length > 11 + idx && response[11 + idx] != 0)
             {
-                return Common.getIDGError(cmd[9], cmd[11 + idx]);
+                return Common.getIDGError(response[9], response[11 + idx]);
             }            return ret;
         }
 
 		public static RETURN_CODE device_onYellowLED()
         {
+            byte[] request = new byte[1];
             byte[] response = new byte[1];
-            byte[] cmd = new byte[1];
             RETURN_CODE ret = RETURN_CODE.RETURN_CODE_SUCCESS;
-            if (response.Length < 2)
+            if (request.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_COMMAND_INVALID;
             }
-            ret = IDTechComm.sendCommand(response, ref cmd, true, "");
+            ret = IDTechComm.sendCommand(request, ref response, true, "");
             int idx = 0;
-            if (cmd.Length > 8 && cmd[8] == 0x33)
+            if (response.Length > 8 && response[8] == 0x33)
                 idx = 1;
-            if (cmd.Length > 11 +idx && cmd[11 + idx] != 0)
+            if (response.Length > 11 +idx && response[11 + idx] != 0)
             {
-                return Common.getIDGError(cmd[9], cmd[11 + idx]);
+                return Common.getIDGError(response[9], response[11 + idx]);
             }
             return ret;
         }
 
         public static RETURN_CODE device_offYellowLED()
         {
+            byte[] request = new byte[1];
             byte[] response = new byte[1];
-            byte[] cmd = new byte[1];
             RETURN_CODE ret = RETURN_CODE.RETURN_CODE_SUCCESS;
-            if (response.Length < 2)
+            if (request.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_COMMAND_INVALID;
             }
-            ret = IDTechComm.sendCommand(response, ref cmd, true, "");
+            ret = IDTechComm.sendCommand(request, ref response, true, "");
             int idx = 0;
-            if (cmd.Length > 8 && cmd[8] == 0x33)
+            if (response.Length > 8 && response[8] == 0x33)
                 idx = 1;
-            if (cmd.Length > 11 + idx && cmd[11 + idx] != 0)
+            if (response.Length > 11 + idx && response[11 + idx] != 0)
             {
-                return Common.getIDGError(cmd[9], cmd[11 + idx]);
+                return Common.getIDGError(response[9], response[11 + idx]);
             }            return ret;
         }
 
         public static RETURN_CODE device_buzzerOnOff()
         {
+            byte[] request = new byte[1];
             byte[] response = new byte[1];
-            byte[] cmd = new byte[1];
             RETURN_CODE ret = RETURN_CODE.RETURN_CODE_SUCCESS;
-            if (response.Length < 2)
+            if (request.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_COMMAND_INVALID;
             }
-            ret = IDTechComm.sendCommand(response, ref cmd, true, "");
+            ret = IDTechComm.sendCommand(request, ref response, true, "");
             int idx = 0;
-            if (cmd.Length > 8 && cmd[8] == 0x33)
+            if (response.Length > 8 && response[8] == 0x33)
                 idx = 1;
-            if (cmd.Length > 11 + idx && cmd[11 + idx] != 0)
+            if (response.Length > 11 + idx && response[11 + idx] != 0)
             {
-                return Common.getIDGError(cmd[9], cmd[11 + idx]);
+                return Common.getIDGError(response[9], response[11 + idx]);
             }            return ret;
         }
 
@@ -3655,7 +3641,7 @@ namespace KioskIII_device
                 {
                     string info = Common.getHexStringFromBytes(responseSend);
                     responselog = "Failed validating RKMS certificates.  " + Environment.NewLine;
-                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                        Environment.NewLine;
                     return false;
                 }
@@ -3679,7 +3665,7 @@ namespace KioskIII_device
                 else
                 {
                     responselog = "Failed validating RKMS certificates.  " + Environment.NewLine;
-                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                        Environment.NewLine;
                     return false;
                 }
@@ -3721,7 +3707,7 @@ namespace KioskIII_device
                  else
                  {
                      responselog = "Key request failed.   " + Environment.NewLine;
-                     responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                     responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                        Environment.NewLine;
                  }
                  return blnRet;
@@ -3745,7 +3731,7 @@ namespace KioskIII_device
              else
              {
                  responselog = "Load Keys failed.   " + Environment.NewLine;
-                 responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                 responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                    Environment.NewLine;
              }
              return blnRet;
@@ -3764,7 +3750,7 @@ namespace KioskIII_device
              else
              {
                  responselog = "Load Keys failed.   " + Environment.NewLine;
-                 responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                 responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                    Environment.NewLine;
              }
              return blnRet;
@@ -3772,7 +3758,7 @@ namespace KioskIII_device
 
          public static RETURN_CODE GetDeviceCert(ref byte[] certCSK)
          {
-             byte[] cmd = new byte[1];
+             byte[] response = new byte[1];
              byte[] data = null;
              int timeout = 30000;
              RETURN_CODE rc;
@@ -3781,33 +3767,33 @@ namespace KioskIII_device
              if (protocol != DEVICE_PROTOCOL_Types.PROTOCOL_GRSI_P2)
              {
                  rc = RETURN_CODE.RETURN_CODE_NO_TRANSACTION;
-                 cmd = new byte[1];
+                 response = new byte[1];
                  RKIUtility.RKI rki = new RKIUtility.RKI();
                  string strHex = "";
                  string[] argString = new string[0];
                  rki.createCommandString(argString, "0x76", "0x32", ref strHex);
-                 rc = IDTechComm.sendCommand(Common.getByteArray(strHex), ref cmd, true, 10000, "");
-                 if (cmd[0] != 6 || cmd.Length < 2)
+                 rc = IDTechComm.sendCommand(Common.getByteArray(strHex), ref response, true, 10000, "");
+                 if (response[0] != 6 || response.Length < 2)
                  {
-                     if (cmd.Length == 3 || cmd.Length == 6 || cmd.Length == 7)
+                     if (response.Length == 3 || response.Length == 6 || response.Length == 7)
                      {
-                         if (cmd[0] == 0x15)
+                         if (response[0] == 0x15)
                          {
-                             rc = (RETURN_CODE)((cmd[1] << 8) + cmd[2]);
+                             rc = (RETURN_CODE)((response[1] << 8) + response[2]);
                          }
                      }
                  }
-                 int certLength = (cmd != null && cmd.Length > 5) ? cmd[4] + (cmd[5] * 256) : -1;
-                 if (!fitsResponse(cmd, 6, certLength))
+                 int certLength = (response != null && response.Length > 5) ? response[4] + (response[5] * 256) : -1;
+                 if (!fitsResponse(response, 6, certLength))
                  {
                      return rc != RETURN_CODE.RETURN_CODE_SUCCESS ? rc : RETURN_CODE.RETURN_CODE_UNABLE_TO_PROCESS;
                  }
                  certCSK = new byte[certLength];
-                 Array.Copy(cmd, 6, certCSK, 0, certCSK.Length);
+                 Array.Copy(response, 6, certCSK, 0, certCSK.Length);
              }
              else
              {
-                 rc = device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("00")[0], data, ref certCSK, timeout, false);
+                 rc = device_sendVivoCommandP2_ext(0x92, 0x00, data, ref certCSK, timeout, false);
              }
              return rc;
          }
@@ -3906,7 +3892,7 @@ namespace KioskIII_device
                         IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(log), RETURN_CODE.RKI_INTERNAL_INVALID_KEY_REQUEST_RESPONSE, ip);
                         return;
                     }
-                    int len = int.Parse(Common.getHexStringFromBytes(maxkey).ToString());
+                    int len = int.Parse(Common.getHexStringFromBytes(maxkey));
                     responseStatus = Common.getHexStringFromBytes(devicenonce).ToUpper();
                     string retStatus = "";
                     string retPEDK_KN = "";
@@ -3971,7 +3957,6 @@ namespace KioskIII_device
 
             byte[] requestSend = null;
             byte[] cmd = new byte[1];
-            cmd = new byte[1];
 
             if (rkmsCEK == null)
             {
@@ -4008,7 +3993,7 @@ namespace KioskIII_device
             }
             else
             {
-                rc = device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("01")[0], requestSend, ref response, timeout, false);
+                rc = device_sendVivoCommandP2_ext(0x92, 0x01, requestSend, ref response, timeout, false);
             }
             return rc;
         }
@@ -4027,7 +4012,7 @@ namespace KioskIII_device
             {
                 timeout = 30000;
                 cmd = Common.getByteArray(nonce_rkms);
-                ret = device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("02")[0], cmd, ref response, timeout, false);
+                ret = device_sendVivoCommandP2_ext(0x92, 0x02, cmd, ref response, timeout, false);
                 responseSend = Common.getHexStringFromBytes(response).ToUpper();
                 responselog = "Key Request Device returned:   " + Environment.NewLine;
                 responselog = responselog + responseSend + Environment.NewLine;
@@ -4076,7 +4061,7 @@ namespace KioskIII_device
                 {
                     responselog = "Key request failed.   " + Environment.NewLine;
                 }
-                responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                     Environment.NewLine;
                 if (response[0] != 6 || response.Length < 2)
                 {
@@ -4088,7 +4073,7 @@ namespace KioskIII_device
                         }
                     }
                     responselog = "Key request failed.   " + Environment.NewLine;
-                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                     Environment.NewLine;
                 }
                 if (ret == RETURN_CODE.RETURN_CODE_SUCCESS)
@@ -4128,7 +4113,7 @@ namespace KioskIII_device
                 else
                 {
                     responselog = "Key request failed.   " + Environment.NewLine;
-                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", (RETURN_CODE)ret) + ": " + errorCode.getErrorString(ret) +
+                    responselog = responselog + "Error: 0x" + string.Format("{0:X}", ret) + ": " + errorCode.getErrorString(ret) +
                        Environment.NewLine;
                 }
             }
@@ -4150,7 +4135,7 @@ namespace KioskIII_device
                 if (rki.cmdStringSetKeyIDG(rkmsKN, rkmsAP, rkmsKB, rkmsKA, rmksNonce, rkmsSC, ref commandstring, ref responselog))
                 {
                     cmd = Common.getByteArray(commandstring);
-                    ret = device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("03")[0], cmd, ref response, timeout, false);
+                    ret = device_sendVivoCommandP2_ext(0x92, 0x03, cmd, ref response, timeout, false);
                     if ( ret == RETURN_CODE.RETURN_CODE_SUCCESS){
                         responselog = "Set Key command was successful. " + Environment.NewLine;
                     }
@@ -4207,7 +4192,7 @@ namespace KioskIII_device
                      return RETURN_CODE.RETURN_CODE_COMMAND_ERROR;
                  }
                  cmd = Common.getByteArray(cmdKeyVer);
-                 ret = device_sendVivoCommandP2_ext(Common.getByteArray("92")[0], Common.getByteArray("04")[0], cmd, ref response, timeout, false);
+                 ret = device_sendVivoCommandP2_ext(0x92, 0x04, cmd, ref response, timeout, false);
                  strResult = Common.getHexStringFromBytes(response).ToUpper();
                  responselog = "Key Verification Device returned:   " + Environment.NewLine;
                  responselog = responselog + strResult + Environment.NewLine;
@@ -4344,7 +4329,7 @@ namespace KioskIII_device
                     writer.Write(postData);
                     writer.Flush();
                 }
-                using (var streamReader = new StreamReader(((System.Net.HttpWebResponse)(webRequest.GetResponse())).GetResponseStream()))
+                using (var streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream()))
                 {
                     string result = streamReader.ReadToEnd().ToUpper();
                     responseText = result.Replace("\"", "");
@@ -4354,7 +4339,7 @@ namespace KioskIII_device
             }
             catch (System.Net.WebException wex)
             {
-                responseText = wex.Message.ToString();
+                responseText = wex.Message;
             }
             return false;
         }
@@ -4387,17 +4372,16 @@ namespace KioskIII_device
                 }
                 string inDeviceCert = "";
                 byte[] res = new byte[1];
-                byte[] cmd = new byte[1];
-                ret = IDTechComm.sendCommand(Common.grsiP2Command((byte)0x90, (byte)0x22), ref res, true, 75000, "");
+                byte[] payload = new byte[1];
+                ret = IDTechComm.sendCommand(Common.grsiP2Command(0x90, 0x22), ref res, true, 75000, "");
                 if (ret != RETURN_CODE.RETURN_CODE_SUCCESS || res == null || res.Length == 0 || res.Length < 16)
                 {
                     IDT_Device.sendRKICallback(IDT_Device._deviceType, null, RETURN_CODE.RKI_INTERNAL_RKI_FAILURE, ip);
                     return;
                 }
-                cmd = null;
-                cmd = new byte[(res[12] * 256) + res[13]];
-                Array.Copy(res, 14, cmd, 0, cmd.Length);
-                inDeviceCert = Common.getHexStringFromBytes(cmd).ToUpper();
+                payload = new byte[(res[12] * 256) + res[13]];
+                Array.Copy(res, 14, payload, 0, payload.Length);
+                inDeviceCert = Common.getHexStringFromBytes(payload).ToUpper();
                 string respKB2 = "";
                 if (!ProcessSymmetricRKI(@"IDTECH01" + serial + inDeviceCert, ref respKB2))
                 {
@@ -4409,17 +4393,16 @@ namespace KioskIII_device
                     IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(log), RETURN_CODE.RKI_INTERNAL_RKI_FAILURE, ip);
                     return;
                 }
-                ret = IDTechComm.sendCommand(Common.grsiP2Command((byte)0x90, (byte)0x23, Common.getByteArray(respKB2.Substring(9, respKB2.Length - 9))), ref res, true, 75000, "");
+                ret = IDTechComm.sendCommand(Common.grsiP2Command(0x90, 0x23, Common.getByteArray(respKB2.Substring(9, respKB2.Length - 9))), ref res, true, 75000, "");
                 if (ret != RETURN_CODE.RETURN_CODE_SUCCESS || res == null || res.Length == 0 || res.Length < 16)
                 {
                     log = "Failed on key request command. Error Code: 0x" + string.Format("{0:X}", (ushort)ret) + ": " + errorCode.getErrorString(ret) + Environment.NewLine;
                     IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(log), RETURN_CODE.RKI_INTERNAL_KEY_REQUEST_FAILED, ip);
                     return;
                 }
-                cmd = null;
-                cmd = new byte[(res[12] * 256) + res[13]];
-                Array.Copy(res, 14, cmd, 0, cmd.Length);
-                inDeviceCert = Common.getHexStringFromBytes(cmd).ToUpper();
+                payload = new byte[(res[12] * 256) + res[13]];
+                Array.Copy(res, 14, payload, 0, payload.Length);
+                inDeviceCert = Common.getHexStringFromBytes(payload).ToUpper();
                 string respKB22 = "";
                 if (!ProcessSymmetricRKI(@"IDTECH02" + serial + inDeviceCert, ref respKB22))
                 {
@@ -4433,17 +4416,16 @@ namespace KioskIII_device
                     IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(log), RETURN_CODE.RKI_INTERNAL_KEY_REQUEST_SERVER_FAILED, ip);
                     return;
                 }
-                ret = IDTechComm.sendCommand(Common.grsiP2Command((byte)0x90, (byte)0x24, Common.getByteArray(respKB22.Substring(9, respKB22.Length - 9))), ref res, true, 75000, "");
+                ret = IDTechComm.sendCommand(Common.grsiP2Command(0x90, 0x24, Common.getByteArray(respKB22.Substring(9, respKB22.Length - 9))), ref res, true, 75000, "");
                 if (ret != RETURN_CODE.RETURN_CODE_SUCCESS || res == null || res.Length == 0 || res.Length < 16)
                 {
                     log = "Failed on key request command. Error Code: 0x" + string.Format("{0:X}", (ushort)ret) + ": " + errorCode.getErrorString(ret) + Environment.NewLine;
                     IDT_Device.sendRKICallback(IDT_Device._deviceType, Encoding.ASCII.GetBytes(log), RETURN_CODE.RKI_INTERNAL_KEY_LOAD_FAILED, ip);
                     return;
                 }
-                cmd = null;
-                cmd = new byte[(res[12] * 256) + res[13]];
-                Array.Copy(res, 14, cmd, 0, cmd.Length);
-                inDeviceCert = Common.getHexStringFromBytes(cmd).ToUpper();
+                payload = new byte[(res[12] * 256) + res[13]];
+                Array.Copy(res, 14, payload, 0, payload.Length);
+                inDeviceCert = Common.getHexStringFromBytes(payload).ToUpper();
                 string respKB3 = "";
                 if (!ProcessSymmetricRKI(@"IDTECH03" + serial + inDeviceCert, ref respKB3))
                 {
