@@ -265,7 +265,7 @@ namespace KioskIIIDemo
             this.rbKioskIII.TabStop = true;
             this.rbKioskIII.Text = "Kiosk III/IV";
             this.rbKioskIII.UseVisualStyleBackColor = true;
-            this.rbKioskIII.CheckedChanged += new System.EventHandler(this.rbSpectrumPro_CheckedChanged);
+            this.rbKioskIII.CheckedChanged += new System.EventHandler(this.rbKioskIII_CheckedChanged);
             // 
             // panel1
             // 
@@ -360,7 +360,7 @@ namespace KioskIIIDemo
             this.rbKioskIIISerial.TabStop = true;
             this.rbKioskIIISerial.Text = "Kiosk III/IV";
             this.rbKioskIIISerial.UseVisualStyleBackColor = true;
-            this.rbKioskIIISerial.CheckedChanged += new System.EventHandler(this.rbSpectrumProSerial_CheckedChanged);
+            this.rbKioskIIISerial.CheckedChanged += new System.EventHandler(this.rbKioskIIISerial_CheckedChanged);
             // 
             // labUSB
             // 
@@ -783,8 +783,8 @@ namespace KioskIIIDemo
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
             this.Name = "KioskIIIDemo";
             this.Text = "Universal SDK Demo";
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.UniPayDemo_FormClosing);
-            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.UniversalSDKDemo_FormClosed);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.KioskIIIDemo_FormClosing);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.KioskIIIDemo_FormClosed);
             this.panel1.ResumeLayout(false);
             this.panel1.PerformLayout();
             this.panel3.ResumeLayout(false);

@@ -54,7 +54,7 @@ namespace KioskIIIDemo
         /// <summary>
         /// Open devices are closed before USB monitoring is stopped.
         /// </summary>
-        private void UniPayDemo_FormClosing(object sender, FormClosingEventArgs e)
+        private void KioskIIIDemo_FormClosing(object sender, FormClosingEventArgs e)
         {
             closeAllDevices();
             IDT_Device.stopUSBMonitoring();
@@ -74,7 +74,7 @@ namespace KioskIIIDemo
             // Enabled tracks whether a USB Kiosk III is initialized in the SDK profile. Checked is
             // true only when that device is also the current default over USB. Assigning Checked
             // raises CheckedChanged whenever the value changes, which runs
-            // rbSpectrumPro_CheckedChanged and sets the device type again.
+            // rbKioskIII_CheckedChanged and sets the device type again.
             rbKioskIII.Enabled = Profile.deviceIsInitialized(IDT_DEVICE_Types.IDT_DEVICE_KIOSKIII, DEVICE_INTERFACE_Types.INTERFACE_USB, "");
             rbKioskIII.Checked = IDT_Device.getDeviceType() == IDT_DEVICE_Types.IDT_DEVICE_KIOSKIII && IDT_Device.getConnectionType() == DEVICE_INTERFACE_Types.INTERFACE_USB;
         }
@@ -893,7 +893,7 @@ namespace KioskIIIDemo
         /// checked transition. _lastRadioButton records the active choice for the serial rollback
         /// and for btnCloseSerial_Click.
         /// </summary>
-        private void rbSpectrumPro_CheckedChanged(object sender, EventArgs e)
+        private void rbKioskIII_CheckedChanged(object sender, EventArgs e)
         {
             if (!rbKioskIII.Checked)
                 return;
@@ -901,7 +901,7 @@ namespace KioskIIIDemo
             _lastRadioButton = rbKioskIII;
         }
 
-        private void rbSpectrumProSerial_CheckedChanged(object sender, EventArgs e)
+        private void rbKioskIIISerial_CheckedChanged(object sender, EventArgs e)
         {
             if (!rbKioskIIISerial.Checked)
                 return;
@@ -963,7 +963,7 @@ namespace KioskIIIDemo
         /// The flag is raised before Application.Exit, so SDK callbacks that still arrive leave the
         /// disposed controls alone.
         /// </summary>
-        private void UniversalSDKDemo_FormClosed(object sender, FormClosedEventArgs e)
+        private void KioskIIIDemo_FormClosed(object sender, FormClosedEventArgs e)
         {
             formIsClosing = true;
             Application.Exit();
