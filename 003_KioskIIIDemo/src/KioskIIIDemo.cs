@@ -84,7 +84,6 @@ namespace KioskIIIDemo
         /// </summary>
         private void refreshData()
         {
-            IDT_DEVICE_Types type = IDT_Device.getDeviceType();
             buildTreeView();
             
         }
@@ -119,7 +118,6 @@ namespace KioskIIIDemo
                 }
             }
 
-            EMV_Callback callback = emvCallback;
             // The comm object is looked up by interface in a fixed order: USB, serial, Bluetooth,
             // audio, SPP. The first one found wins, so when the same device type is open on more
             // than one interface, the USB entry is reported. If none is found, connection stays
@@ -137,7 +135,6 @@ namespace KioskIIIDemo
             if (comm != null)
             {
                 connection = comm.getDeviceConnection();
-                DEVICE_PROTOCOL_Types protocol = comm.getDeviceProtocol();                                        
             }
             switch (state)
             {
@@ -162,7 +159,7 @@ namespace KioskIIIDemo
                 case DeviceState.INITIALIZED:
                     // On INITIALIZED the device profile is updated before the tree and the radio
                     // buttons are refreshed, so those refreshes see the new default device.
-                    SetOutputText("\nSDK Default Device =  " + Profile.IDT_DEVICE_String(type, connection, "")); ;
+                    SetOutputText("\nSDK Default Device =  " + Profile.IDT_DEVICE_String(type, connection, ""));
                     SetTitleText("Universal SDK Demo:  " + Profile.IDT_DEVICE_String(type, connection, ""));
                     updateDeviceType();
                     refreshData();
@@ -458,7 +455,7 @@ namespace KioskIIIDemo
         /// </summary>
         private void displayCardData(IDTTransactionData cardData)
         {
-            string test = "";
+            string output = "";
 
             if (cardData.Event == EVENT_TRANSACTION_DATA_Types.TRANSACTION_PIN_BYPASS)
             {
@@ -479,51 +476,51 @@ namespace KioskIIIDemo
                 }
                 if (cardData.device_RSN != null && cardData.device_RSN.Length > 0)
                 {
-                    test = test + "Serial Number: " + cardData.device_RSN + "\r\n";
+                    output = output + "Serial Number: " + cardData.device_RSN + "\r\n";
                 }
 
                 // Clear track text is printed only when its length is above zero. Encrypted and
                 // hash fields are printed whenever they are non-null, even if empty.
                 if (cardData.msr_track1Length > 0)
                 {
-                    test = test + "Track 1: " + cardData.msr_track1 + "\r\n";
+                    output = output + "Track 1: " + cardData.msr_track1 + "\r\n";
                 }
                 if (cardData.msr_encTrack1 != null)
                 {
-                    test = test + "Track 1 Encrypted: " + Common.getHexStringFromBytes(cardData.msr_encTrack1) + "\r\n";
+                    output = output + "Track 1 Encrypted: " + Common.getHexStringFromBytes(cardData.msr_encTrack1) + "\r\n";
                 }
                 if (cardData.msr_hashTrack1 != null)
                 {
-                    test = test + "Track 1 Hash: " + Common.getHexStringFromBytes(cardData.msr_hashTrack1) + "\r\n";
+                    output = output + "Track 1 Hash: " + Common.getHexStringFromBytes(cardData.msr_hashTrack1) + "\r\n";
                 }
                 if (cardData.msr_track2Length > 0)
                 {
-                    test = test + "Track 2: " + cardData.msr_track2 + "\r\n";
+                    output = output + "Track 2: " + cardData.msr_track2 + "\r\n";
                 }
                 if (cardData.msr_encTrack2 != null)
                 {
-                    test = test + "Track 2 Encrypted: " + Common.getHexStringFromBytes(cardData.msr_encTrack2) + "\r\n";
+                    output = output + "Track 2 Encrypted: " + Common.getHexStringFromBytes(cardData.msr_encTrack2) + "\r\n";
                 }
                 if (cardData.msr_hashTrack2 != null)
                 {
-                    test = test + "Track 2 Hash: " + Common.getHexStringFromBytes(cardData.msr_hashTrack2) + "\r\n";
+                    output = output + "Track 2 Hash: " + Common.getHexStringFromBytes(cardData.msr_hashTrack2) + "\r\n";
                 }
                 if (cardData.msr_track3Length > 0)
                 {
-                    test = test + "Track 3: " + cardData.msr_track3 + "\r\n";
+                    output = output + "Track 3: " + cardData.msr_track3 + "\r\n";
                 }
                 if (cardData.msr_encTrack3 != null)
                 {
-                    test = test + "Track 3 Encrypted: " + Common.getHexStringFromBytes(cardData.msr_encTrack3) + "\r\n";
+                    output = output + "Track 3 Encrypted: " + Common.getHexStringFromBytes(cardData.msr_encTrack3) + "\r\n";
                 }
                 if (cardData.msr_hashTrack3 != null)
                 {
-                    test = test + "Track 3 Hash: " + Common.getHexStringFromBytes(cardData.msr_hashTrack3) + "\r\n";
+                    output = output + "Track 3 Hash: " + Common.getHexStringFromBytes(cardData.msr_hashTrack3) + "\r\n";
                 }
 
                 if (cardData.msr_KSN != null)
                 {
-                    test = test + "KSN: " + Common.getHexStringFromBytes(cardData.msr_KSN) + "\r\n";
+                    output = output + "KSN: " + Common.getHexStringFromBytes(cardData.msr_KSN) + "\r\n";
                 }
 
                 // The clearing record is printed twice: once as raw hex, then decoded tag by tag.
@@ -532,13 +529,13 @@ namespace KioskIIIDemo
                 {
                     if (cardData.emv_clearingRecord.Length != 0)
                     {
-                        test = test + "\r\n" + "CTLS Clearing Record: " + "\r\n";
-                        test = test + Common.getHexStringFromBytes(cardData.emv_clearingRecord) + "\r\n";
+                        output = output + "\r\n" + "CTLS Clearing Record: " + "\r\n";
+                        output = output + Common.getHexStringFromBytes(cardData.emv_clearingRecord) + "\r\n";
                         foreach (KeyValuePair<string, string> entry in Common.processTLVUnencrypted(cardData.emv_clearingRecord, false))
                         {
-                            test = test + entry.Key + ": " + entry.Value + "\r\n";
+                            output = output + entry.Key + ": " + entry.Value + "\r\n";
                         }
-                        test = test + "\r\n" + "\r\n";
+                        output = output + "\r\n" + "\r\n";
                     }
                 }
 
@@ -548,12 +545,12 @@ namespace KioskIIIDemo
                 {
                     if (cardData.emv_unencryptedTags.Length != 0)
                     {
-                        test = test + "\r\n" + "======================== " + "\r\n";
-                        test = test + "\r\n" + "Unencrypted Tags: " + "\r\n";
-                        test = test + Common.getHexStringFromBytes(cardData.emv_unencryptedTags) + "\r\n" + "\r\n";
-                        test = test + tlvToValues(cardData.emv_unencryptedTags);
+                        output = output + "\r\n" + "======================== " + "\r\n";
+                        output = output + "\r\n" + "Unencrypted Tags: " + "\r\n";
+                        output = output + Common.getHexStringFromBytes(cardData.emv_unencryptedTags) + "\r\n" + "\r\n";
+                        output = output + tlvToValues(cardData.emv_unencryptedTags);
 
-                        test = test + "\r\n" + "======================== " + "\r\n";
+                        output = output + "\r\n" + "======================== " + "\r\n";
                     }
                 }
 
@@ -562,12 +559,12 @@ namespace KioskIIIDemo
                 {
                     if (cardData.emv_encryptedTags.Length != 0)
                     {
-                        test = test + "\r\n" + "======================== " + "\r\n";
-                        test = test + "\r\n" + "Encrypted Tags: " + "\r\n";
-                        test = test + Common.getHexStringFromBytes(cardData.emv_encryptedTags) + "\r\n" + "\r\n";
-                        test = test + tlvToValues(cardData.emv_encryptedTags);
+                        output = output + "\r\n" + "======================== " + "\r\n";
+                        output = output + "\r\n" + "Encrypted Tags: " + "\r\n";
+                        output = output + Common.getHexStringFromBytes(cardData.emv_encryptedTags) + "\r\n" + "\r\n";
+                        output = output + tlvToValues(cardData.emv_encryptedTags);
 
-                        test = test + "\r\n" + "======================== " + "\r\n";
+                        output = output + "\r\n" + "======================== " + "\r\n";
                     }
                 }
 
@@ -575,105 +572,105 @@ namespace KioskIIIDemo
                 {
                     if (cardData.emv_maskedTags.Length != 0)
                     {
-                        test = test + "\r\n" + "======================== " + "\r\n";
-                        test = test + "\r\n" + "Masked Tags: " + "\r\n";
-                        test = test + Common.getHexStringFromBytes(cardData.emv_maskedTags) + "\r\n" + "\r\n";
-                        test = test + tlvToValues(cardData.emv_maskedTags);
+                        output = output + "\r\n" + "======================== " + "\r\n";
+                        output = output + "\r\n" + "Masked Tags: " + "\r\n";
+                        output = output + Common.getHexStringFromBytes(cardData.emv_maskedTags) + "\r\n" + "\r\n";
+                        output = output + tlvToValues(cardData.emv_maskedTags);
 
-                        test = test + "\r\n" + "======================== " + "\r\n";
+                        output = output + "\r\n" + "======================== " + "\r\n";
                     }
                 }
 
                 if (cardData.emv_hasAdvise == true)
                 {
-                    test = test + "CARD RESPONSE HAS ADVISE" + "\r\n";
+                    output = output + "CARD RESPONSE HAS ADVISE" + "\r\n";
                 }
                 if (cardData.emv_hasReversal == true)
                 {
-                    test = test + "CARD RESPONSE HAS REFERSAL" + "\r\n";
+                    output = output + "CARD RESPONSE HAS REFERSAL" + "\r\n";
                 }
 
                 // iccPresent and isCTLS use 1 for true and 2 for false. Any other value prints no
                 // line.
                 if (cardData.iccPresent == 1)
                 {
-                    test = test + "ICC Present: TRUE" + "\r\n";
+                    output = output + "ICC Present: TRUE" + "\r\n";
                 }
                 if (cardData.iccPresent == 2)
                 {
-                    test = test + "ICC Present: FALSE" + "\r\n";
+                    output = output + "ICC Present: FALSE" + "\r\n";
                 }
 
                 if (cardData.isCTLS == 1)
                 {
-                    test = test + "CTLS Capture: TRUE" + "\r\n";
+                    output = output + "CTLS Capture: TRUE" + "\r\n";
                 }
                 if (cardData.isCTLS == 2)
                 {
-                    test = test + "CTLS Capture: FALSE" + "\r\n";
+                    output = output + "CTLS Capture: FALSE" + "\r\n";
                 }
 
                 if (cardData.mac != null)
                 {
-                    test = test + "MAC: " + Common.getHexStringFromBytes(cardData.mac) + "\r\n";
+                    output = output + "MAC: " + Common.getHexStringFromBytes(cardData.mac) + "\r\n";
                 }
                 if (cardData.macKSN != null)
                 {
-                    test = test + "MAC KSN: " + Common.getHexStringFromBytes(cardData.macKSN) + "\r\n";
+                    output = output + "MAC KSN: " + Common.getHexStringFromBytes(cardData.macKSN) + "\r\n";
                 }
 
                 if (cardData.Event == EVENT_TRANSACTION_DATA_Types.TRANSACTION_EMV)
                 {
                     if (cardData.isCTLS != 1 && cardData.captureEncryptType != CAPTURE_ENCRYPT_TYPE.NONE)
-                        test = test + "Capture Encrypt Type: " + (cardData.captureEncryptType == CAPTURE_ENCRYPT_TYPE.CAPTURE_ENCRYPT_TYPE_TDES ? "TDES" : "AES") + "\r\n";
+                        output = output + "Capture Encrypt Type: " + (cardData.captureEncryptType == CAPTURE_ENCRYPT_TYPE.CAPTURE_ENCRYPT_TYPE_TDES ? "TDES" : "AES") + "\r\n";
 
                     // EMV result codes not listed here add no line.
                     switch (cardData.emv_resultCode)
                     {
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_APPROVED:
-                            test += "EMV RESULT: EMV_RESULT_CODE_APPROVED\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_APPROVED\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_APPROVED_OFFLINE:
-                            test += "EMV RESULT: EMV_RESULT_CODE_APPROVED_OFFLINE\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_APPROVED_OFFLINE\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_DECLINED_OFFLINE:
-                            test += "EMV RESULT: EMV_RESULT_CODE_DECLINED_OFFLINE\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_DECLINED_OFFLINE\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_DECLINED:
-                            test += "EMV RESULT: EMV_RESULT_CODE_DECLINED\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_DECLINED\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_NOT_ACCEPTED:
-                            test += "EMV RESULT: EMV_RESULT_CODE_NOT_ACCEPTED\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_NOT_ACCEPTED\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_GO_ONLINE:
-                            test += "EMV RESULT: EMV_RESULT_CODE_GO_ONLINE\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_GO_ONLINE\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_CALL_YOUR_BANK:
-                            test += "EMV RESULT: EMV_RESULT_CODE_CALL_YOUR_BANK\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_CALL_YOUR_BANK\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_GO_ONLINE_CTLS:
-                            test += "EMV RESULT: EMV_RESULT_CODE_GO_ONLINE_CTLS\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_GO_ONLINE_CTLS\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_FALLBACK_TO_MSR:
-                            test += "EMV RESULT: EMV_RESULT_CODE_FALLBACK_TO_MSR\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_FALLBACK_TO_MSR\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_TIMEOUT:
-                            test += "EMV RESULT: EMV_RESULT_CODE_TIMEOUT\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_TIMEOUT\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_AUTHENTICATE_TRANSACTION:
-                            test += "EMV RESULT: EMV_RESULT_CODE_AUTHENTICATE_TRANSACTION\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_AUTHENTICATE_TRANSACTION\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_SWIPE_NON_ICC:
-                            test += "EMV RESULT: EMV_RESULT_CODE_SWIPE_NON_ICC\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_SWIPE_NON_ICC\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_CTLS_TWO_CARDS:
-                            test += "EMV RESULT: EMV_RESULT_CODE_CTLS_TWO_CARDS\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_CTLS_TWO_CARDS\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_CTLS_TERMINATE:
-                            test += "EMV RESULT: EMV_RESULT_CODE_CTLS_TERMINATE\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_CTLS_TERMINATE\r\n";
                             break;
                         case EMV_RESULT_CODE.EMV_RESULT_CODE_CTLS_TERMINATE_TRY_ANOTHER:
-                            test += "EMV RESULT: EMV_RESULT_CODE_CTLS_TERMINATE_TRY_ANOTHER\r\n";
+                            output += "EMV RESULT: EMV_RESULT_CODE_CTLS_TERMINATE_TRY_ANOTHER\r\n";
                             break;
 
                     }
@@ -682,59 +679,59 @@ namespace KioskIIIDemo
                 // A ctlsApplication of 0 means no contactless application, and no line is printed.
                 if (((ushort)(cardData.ctlsApplication)) > 0)
                 {
-                    test += "Contactless Application: ";
+                    output += "Contactless Application: ";
                     switch (cardData.ctlsApplication)
                     {
                         case CTLS_APPLICATION.CTLS_APPLICATION_MASTERCARD:
-                            test += "CTLS_APPLICATION_MASTERCARD\r\n";
+                            output += "CTLS_APPLICATION_MASTERCARD\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_VISA:
-                            test += "CTLS_APPLICATION_VISA\r\n";
+                            output += "CTLS_APPLICATION_VISA\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_AMEX:
-                            test += "CTLS_APPLICATION_AMEX\r\n";
+                            output += "CTLS_APPLICATION_AMEX\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_DISCOVER:
-                            test += "CTLS_APPLICATION_DISCOVER\r\n";
+                            output += "CTLS_APPLICATION_DISCOVER\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_SPEEDPASS:
-                            test += "CTLS_APPLICATION_SPEEDPASS\r\n";
+                            output += "CTLS_APPLICATION_SPEEDPASS\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_GIFT_CARD:
-                            test += "CTLS_APPLICATION_GIFT_CARD\r\n";
+                            output += "CTLS_APPLICATION_GIFT_CARD\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_DINERS_CLUB:
-                            test += "CTLS_APPLICATION_DINERS_CLUB\r\n";
+                            output += "CTLS_APPLICATION_DINERS_CLUB\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_EN_ROUTE:
-                            test += "CTLS_APPLICATION_EN_ROUTE\r\n";
+                            output += "CTLS_APPLICATION_EN_ROUTE\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_JCB:
-                            test += "CTLS_APPLICATION_JCB\r\n";
+                            output += "CTLS_APPLICATION_JCB\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_VIVO_DIAGNOSTIC:
-                            test += "CTLS_APPLICATION_VIVO_DIAGNOSTIC\r\n";
+                            output += "CTLS_APPLICATION_VIVO_DIAGNOSTIC\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_HID:
-                            test += "CTLS_APPLICATION_HID\r\n";
+                            output += "CTLS_APPLICATION_HID\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_MSR_SWIPE:
-                            test += "CTLS_APPLICATION_MSR_SWIPE\r\n";
+                            output += "CTLS_APPLICATION_MSR_SWIPE\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_RESERVED:
-                            test += "CTLS_APPLICATION_RESERVED\r\n";
+                            output += "CTLS_APPLICATION_RESERVED\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_DES_FIRE_TRACK_DATA:
-                            test += "CTLS_APPLICATION_DES_FIRE_TRACK_DATA\r\n";
+                            output += "CTLS_APPLICATION_DES_FIRE_TRACK_DATA\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_DES_FIRE_RAW_DATA:
-                            test += "CTLS_APPLICATION_DES_FIRE_RAW_DATA\r\n";
+                            output += "CTLS_APPLICATION_DES_FIRE_RAW_DATA\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_RBS:
-                            test += "CTLS_APPLICATION_RBS\r\n";
+                            output += "CTLS_APPLICATION_RBS\r\n";
                             break;
                         case CTLS_APPLICATION.CTLS_APPLICATION_VIVO_COMM:
-                            test += "CTLS_APPLICATION_VIVO_COMM\r\n";
+                            output += "CTLS_APPLICATION_VIVO_COMM\r\n";
                             break;
                         default:
                             break;
@@ -742,7 +739,7 @@ namespace KioskIIIDemo
                 }
 
                 // The whole block is written with one call, so it stays together in tbOutput.
-                SetOutputText(test);
+                SetOutputText(output);
             }
         }
         
@@ -919,12 +916,12 @@ namespace KioskIIIDemo
                 // captured first, the serial button is cleared and the SDK default is set to none.
                 // Then the previous button is checked again, which fires its own CheckedChanged
                 // handler and restores that device type.
-                RadioButton temp = _lastRadioButton;
+                RadioButton previous = _lastRadioButton;
                 rbKioskIIISerial.Checked = false;
                 IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_NONE, DEVICE_INTERFACE_Types.INTERFACE_NONE, DEVICE_PROTOCOL_Types.PROTOCOL_NONE, "");
                 tbOutput.AppendText("Failed to locate device Pro on specified COM port");
-                if (temp != null)
-                    temp.Checked = true;
+                if (previous != null)
+                    previous.Checked = true;
                 return;
 
             }
@@ -1089,81 +1086,81 @@ namespace KioskIIIDemo
             if (tvCommands.SelectedNode == null)
                 return;
 
-            string test = tvCommands.SelectedNode.Text;
+            string selected = tvCommands.SelectedNode.Text;
 
-            if (test.Equals("Send NEO Command"))
+            if (selected.Equals("Send NEO Command"))
                 btnP2_Click(null, null);
-            if (test.Equals("Send Data Command"))
+            if (selected.Equals("Send Data Command"))
                  btnSendDataCommand_Click(null, null);
-            if (test.Equals("Firmware Version"))
+            if (selected.Equals("Firmware Version"))
                  btnFirmware_Click(null, null);
-            if (test.Equals("Ping Device"))
+            if (selected.Equals("Ping Device"))
                  btnPingDevice_Click(null, null);
-            if (test.Equals("Interface Control"))
+            if (selected.Equals("Interface Control"))
                  btnInterfaceControl_Click(null, null);
-            if (test.Equals("Get Serial Number"))
+            if (selected.Equals("Get Serial Number"))
                 btnGetSerialNumber_Click(null, null);
-            if (test.Equals("Enable Passthrough"))
+            if (selected.Equals("Enable Passthrough"))
                 btnEnablePassthrough_Click(null, null);
-            if (test.Equals("Disable Passthrough"))
+            if (selected.Equals("Disable Passthrough"))
                 btnDisablePassthrough_Click(null, null);
-            if (test.Equals("Burst Mode On"))
+            if (selected.Equals("Burst Mode On"))
                 btnBurstModeOn_Click(null, null);
-            if (test.Equals("Burst Mode Off"))
+            if (selected.Equals("Burst Mode Off"))
                 btnBurstModeOff_Click(null, null);
-            if (test.Equals("Auto Poll"))
+            if (selected.Equals("Auto Poll"))
                 btnAutoPoll_Click(null, null);
-            if (test.Equals("Poll On Demand"))
+            if (selected.Equals("Poll On Demand"))
                 btnPollOnDemand_Click(null, null);
-            if (test.Equals("Start CTLS Trans"))
+            if (selected.Equals("Start CTLS Trans"))
                 btnStartCTLS_Click(null, null);
-            if (test.Equals("Cancel CTLS Trans"))
+            if (selected.Equals("Cancel CTLS Trans"))
                 btnCancelCTLS_Click(null, null);
-            if (test.Equals("Retrieve AID "))
+            if (selected.Equals("Retrieve AID "))
                 btnRetrieveAidCTLS_Click(null, null);
-            if (test.Equals("Remove AID "))
+            if (selected.Equals("Remove AID "))
                 btnRemoveAidCTLS_Click(null, null);
-            if (test.Equals("List AID "))
+            if (selected.Equals("List AID "))
                 btnListAidCTLS_Click(null, null);
-            if (test.Equals("Save AID "))
+            if (selected.Equals("Save AID "))
                 btnSaveAIDCTLS_Click(null, null);
-            if (test.Equals("Get Terminal Data "))
+            if (selected.Equals("Get Terminal Data "))
                 btnRetriveTermCTLS_Click(null, null);
-            if (test.Equals("Get All Config Groups "))
+            if (selected.Equals("Get All Config Groups "))
                 btnGetAllConfigGroups_Click(null, null);
-            if (test.Equals("Retrieve CAPK "))
+            if (selected.Equals("Retrieve CAPK "))
                 btnRetrieveCAPKCTLS_Click(null, null);
-            if (test.Equals("Remove CAPK "))
+            if (selected.Equals("Remove CAPK "))
                 btnRemoveCAPKCTLS_Click(null, null);
-            if (test.Equals("List CAPK "))
+            if (selected.Equals("List CAPK "))
                 btnListCAPKCTLS_Click(null, null);
-            if (test.Equals("Save CAPK "))
+            if (selected.Equals("Save CAPK "))
                 btnSaveCAPKCTLS_Click(null, null);
-            if (test.Equals("Remove All CAPK "))
+            if (selected.Equals("Remove All CAPK "))
                 btnRemoveAllCAPKCTLS_Click(null, null);
-            if (test.Equals("List ALL AIDs"))
+            if (selected.Equals("List ALL AIDs"))
                 btnListAidALL_Click(null, null);
-            if (test.Equals("Load Default CAPK "))
+            if (selected.Equals("Load Default CAPK "))
                 loadCTLSCAPK();
-            if (test.Equals("Save Terminal Data "))
+            if (selected.Equals("Save Terminal Data "))
                 btnSaveTermCTLS_Click(null, null);
-            if (test.Equals("Execute Legacy RKI"))
+            if (selected.Equals("Execute Legacy RKI"))
                 btnStartRKI_Click(null, null);
-            if (test.Equals("Execute Symmetric RKI"))
+            if (selected.Equals("Execute Symmetric RKI"))
                 btnStartRKIS_Click(null, null);
-            if (test.Equals("Set Merchant Record"))
+            if (selected.Equals("Set Merchant Record"))
                 btnsetMerchantRecord(null, null);
-            if (test.Equals("Get Merchant Record"))
+            if (selected.Equals("Get Merchant Record"))
                 btngetMerchantRecord(null, null);
-            if (test.Equals("Get Transaction Results"))
+            if (selected.Equals("Get Transaction Results"))
                 btngetTransResults(null, null);
-            if (test.Equals("List CTLS AID"))
+            if (selected.Equals("List CTLS AID"))
                 btnListAidCTLS_Click(null, null);
-            if (test.Equals("Save Configuration Group"))
+            if (selected.Equals("Save Configuration Group"))
                 btnSaveConfiguration_Click(null, null);
-            if (test.Equals("Approve Online CTLS Trans"))
+            if (selected.Equals("Approve Online CTLS Trans"))
                 approveOnline();
-            if(test.Equals("Show ApplePay VAS Tags"))
+            if(selected.Equals("Show ApplePay VAS Tags"))
             {
                 // These tag strings are only printed for the user to copy into a transaction's
                 // additional tags; nothing is sent to the device here.
