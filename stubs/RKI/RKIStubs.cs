@@ -1,8 +1,7 @@
 // Stand-in for the outside libraries RKIUtility, RKIWeb and TFTPClient, which no package registry
 // serves. It is compiled into IDTechSDK. Only the members that IDTech_device.cs calls are here.
-// They belong to the PKI key loading and the TFTP firmware transfer, which no job of this
-// program reaches (both return before calling them), so each one reports that it cannot do
-// its work.
+// They belong to the PKI key loading and the TFTP firmware transfer, which neither window
+// reaches (both return before calling them), so each one reports that it cannot do its work.
 using System;
 using System.Net;
 using IDTechSDK;
