@@ -354,7 +354,7 @@ namespace KioskIII_Simple_Demo
                 {
                     tbOutput.AppendText(text + "\r\n");
                 }
-                catch (Exception e)
+                catch (Exception)
                 { }
             }
         }
@@ -374,7 +374,7 @@ namespace KioskIII_Simple_Demo
                 {
                     logOutput.AppendText(text + "\r\n");
                 }
-                catch (Exception e)
+                catch (Exception)
                 { }
             }
         }
