@@ -1263,8 +1263,6 @@ namespace KioskIII_device
             if (currentComm != null)
                 currentComm.pauseListen(false);
             string ip = IDT_Device._ip;
-            byte[] response = new byte[1];
-            byte[] tmp = new byte[1];
             IDT_DEVICE_Types dev = IDT_Device.getDeviceType();
             if (dev != IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA_SCR_2)
             {
@@ -1273,9 +1271,9 @@ namespace KioskIII_device
             DEVICE_INTERFACE_Types inter = IDT_Device.getConnectionType();
             DEVICE_PROTOCOL_Types prot = IDT_Device.getProtocolType();
             byte[] data = new byte[] { 0x00, 0x00, firmwareFile[17], firmwareFile[16] };
-            RETURN_CODE res = RETURN_CODE.RETURN_CODE_BL_PING_FAIL;
+            RETURN_CODE ret = RETURN_CODE.RETURN_CODE_BL_PING_FAIL;
 
-            byte[] res2 = null;
+            byte[] response = null;
             string versionString = "";
             IDTechComm.commandTimeoutValue = 3000;
             device_getFirmwareVersion(ref versionString);
@@ -1285,10 +1283,10 @@ namespace KioskIII_device
             {
                 if (currentComm != null)
                     currentComm.firmwareUpdate = false;
-                res = device_sendVivoCommandP2_ext(0xC7, 0x41, null, ref res2, 3000, true);
+                ret = device_sendVivoCommandP2_ext(0xC7, 0x41, null, ref response, 3000, true);
                 if (currentComm != null)
                     currentComm.firmwareUpdate = true;
-                if (res == RETURN_CODE.RETURN_CODE_SUCCESS)
+                if (ret == RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     if (inter == DEVICE_INTERFACE_Types.INTERFACE_IP_TCP)
                     {
@@ -1313,7 +1311,7 @@ namespace KioskIII_device
                         currentComm.firmwareUpdate = false;
                     if (currentComm != null)
                         currentComm.infirmwareUpdate = false;
-                    IDT_Device.sendFirmwareUpdateCallback(dev, data, res, ip);
+                    IDT_Device.sendFirmwareUpdateCallback(dev, data, ret, ip);
                     IDT_Device.disableCallbackMonitoring = false;
                     return;
                 }
@@ -1330,10 +1328,10 @@ namespace KioskIII_device
             request[3] = 0x00;
             Array.Copy(firmwareFile, offset, request, 4, 256);
             offset += 256;
-            res = device_sendVivoCommandP2_ext(0xC7, 0x43, request, ref res2, 5000, false);
-            if (res != RETURN_CODE.RETURN_CODE_SUCCESS)
+            ret = device_sendVivoCommandP2_ext(0xC7, 0x43, request, ref response, 5000, false);
+            if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(dev, data, res, ip);
+                IDT_Device.sendFirmwareUpdateCallback(dev, data, ret, ip);
                 if (currentComm != null)
                     currentComm.firmwareUpdate = false;
                 if (currentComm != null)
@@ -1345,10 +1343,10 @@ namespace KioskIII_device
             Array.Copy(firmwareFile, offset, request, 4, 256);
             offset += 256;
             Common.pause(50);
-            res = device_sendVivoCommandP2_ext(0xC7, 0x43, request, ref res2, 5000, false);
-            if (res != RETURN_CODE.RETURN_CODE_SUCCESS)
+            ret = device_sendVivoCommandP2_ext(0xC7, 0x43, request, ref response, 5000, false);
+            if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(dev, data, res, ip);
+                IDT_Device.sendFirmwareUpdateCallback(dev, data, ret, ip);
                 if (currentComm != null)
                     currentComm.firmwareUpdate = false;
                 if (currentComm != null)
@@ -1373,20 +1371,20 @@ namespace KioskIII_device
                 Array.Copy(firmwareFile, offset, packet, 4, 1024);
                 if (currentComm != null)
                     currentComm.infirmwareUpdate = false;
-                res = device_sendVivoCommandP2_ext(0xC7, 0x43, packet, ref res2,  timeout, false);
+                ret = device_sendVivoCommandP2_ext(0xC7, 0x43, packet, ref response,  timeout, false);
                 if (currentComm != null)
                     currentComm.infirmwareUpdate = true;
-                if (res != RETURN_CODE.RETURN_CODE_SUCCESS)
+                if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     Common.pause(500);
                     if (currentComm != null)
                         currentComm.infirmwareUpdate = false;
-                    res = device_sendVivoCommandP2_ext(0xC7, 0x43, packet, ref res2, timeout, false);
+                    ret = device_sendVivoCommandP2_ext(0xC7, 0x43, packet, ref response, timeout, false);
                     if (currentComm != null)
                         currentComm.infirmwareUpdate = true;
-                    if (res != RETURN_CODE.RETURN_CODE_SUCCESS)
+                    if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
                     {
-                        IDT_Device.sendFirmwareUpdateCallback(dev, data, res, ip);
+                        IDT_Device.sendFirmwareUpdateCallback(dev, data, ret, ip);
                         if (currentComm != null)
                             currentComm.firmwareUpdate = false;
                         if (currentComm != null)
@@ -1414,12 +1412,12 @@ namespace KioskIII_device
             Common.pause(1000);
             if (currentComm != null)
                 currentComm.infirmwareUpdate = false;
-            res = device_sendVivoCommandP2_ext(0xC7, 0x43, request, ref res2, 5000, false);
+            ret = device_sendVivoCommandP2_ext(0xC7, 0x43, request, ref response, 5000, false);
             if (currentComm != null)
                 currentComm.infirmwareUpdate = true;
-            if (res != RETURN_CODE.RETURN_CODE_SUCCESS)
+            if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(dev, data, res, ip);
+                IDT_Device.sendFirmwareUpdateCallback(dev, data, ret, ip);
                 if (currentComm != null)
                     currentComm.firmwareUpdate = false;
                 if (currentComm != null)
@@ -1427,9 +1425,9 @@ namespace KioskIII_device
                 IDT_Device.disableCallbackMonitoring = false;
                 return;
             }
-            if (res != RETURN_CODE.RETURN_CODE_SUCCESS)
+            if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
-                IDT_Device.sendFirmwareUpdateCallback(dev, data, res, "");
+                IDT_Device.sendFirmwareUpdateCallback(dev, data, ret, "");
                 if (currentComm != null)
                     currentComm.firmwareUpdate = false;
                 if (currentComm != null)
@@ -1468,7 +1466,7 @@ namespace KioskIII_device
             IDTechComm comm = IDTechComm.currentComm("");
             string ip = IDT_Device._ip;
             byte[] response = new byte[1];
-            byte[] tmp = new byte[1];
+            byte[] command = new byte[1];
             IDT_DEVICE_Types dev = IDT_Device.getDeviceType();
             DEVICE_INTERFACE_Types inter = IDT_Device.getConnectionType();
             DEVICE_PROTOCOL_Types prot = IDT_Device.getProtocolType();
@@ -1477,11 +1475,11 @@ namespace KioskIII_device
                 comm.firmwareUpdate = true;
             }
             byte[] data = new byte[] { 0x00, 0x00, firmwareFile[17], firmwareFile[16] };
-            if (tmp.Length < 2)
+            if (command.Length < 2)
             {
                 return;
             }
-            RETURN_CODE ret = IDTechComm.sendCommand(tmp, ref response, true, "");
+            RETURN_CODE ret = IDTechComm.sendCommand(command, ref response, true, "");
             if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
                 IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA, data, ret, ip);
@@ -1512,8 +1510,8 @@ namespace KioskIII_device
                 }
                 return;
             }
-            tmp = Common.getByteArray("784601");
-            ret = IDTechComm.sendCommand(tmp, ref response, true, "");
+            command = Common.getByteArray("784601");
+            ret = IDTechComm.sendCommand(command, ref response, true, "");
             if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
                 IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA, data, ret, ip);
@@ -1528,7 +1526,7 @@ namespace KioskIII_device
                 if (response[1] == 0x50 && response[2] == 0x32)
                 {
                     Common.pause(100);
-                    ret = IDTechComm.sendCommand(tmp, ref response, true, "");
+                    ret = IDTechComm.sendCommand(command, ref response, true, "");
                     if (ret != RETURN_CODE.RETURN_CODE_SUCCESS)
                     {
                         IDT_Device.sendFirmwareUpdateCallback(IDT_DEVICE_Types.IDT_DEVICE_AUGUSTA, data, ret, ip);
@@ -3354,7 +3352,7 @@ namespace KioskIII_device
 
         public static RETURN_CODE device_sendDataCommand_ext(string cmd, bool calcLRC, ref byte[] response, int timeout, bool noResponse)
         {
-            byte[] tmp = new byte[1];
+            byte[] reply = new byte[1];
             byte[] block = new byte[1];
             bool dataKeyRequired = calcLRC;
             if (cmd == null || cmd.Length == 0)
@@ -3373,11 +3371,11 @@ namespace KioskIII_device
             RETURN_CODE ret = RETURN_CODE.RETURN_CODE_SUCCESS;
             if (timeout > 0)
             {
-                ret = IDTechComm.sendCommand(block, ref tmp, dataKeyRequired, timeout, "");
+                ret = IDTechComm.sendCommand(block, ref reply, dataKeyRequired, timeout, "");
             }
             else
             {
-                ret = IDTechComm.sendCommand(block, ref tmp, dataKeyRequired, "");
+                ret = IDTechComm.sendCommand(block, ref reply, dataKeyRequired, "");
             }
             if (noResponse)
             {
@@ -3389,40 +3387,40 @@ namespace KioskIII_device
             }
             if (IDTechComm.inRKI)
             {
-                if (tmp.Length == 3 && tmp[0] == 0x15)
+                if (reply.Length == 3 && reply[0] == 0x15)
                 {
-                    return (RETURN_CODE)((tmp[1] << 8) + tmp[2]);
+                    return (RETURN_CODE)((reply[1] << 8) + reply[2]);
                 }
-                else if (tmp.Length < 4 || tmp[3] != 0x06)
+                else if (reply.Length < 4 || reply[3] != 0x06)
                 {
-                    if (tmp.Length == 6)
+                    if (reply.Length == 6)
                     {
-                        if (tmp[3] == 0x15)
+                        if (reply[3] == 0x15)
                         {
-                            return (RETURN_CODE)((tmp[4] << 8) + tmp[5]);
+                            return (RETURN_CODE)((reply[4] << 8) + reply[5]);
                         }
                     }
-                    if (tmp.Length == 2 && tmp[0] == 0x15)
+                    if (reply.Length == 2 && reply[0] == 0x15)
                     {
-                        return (RETURN_CODE)(0xBB00 + tmp[1]);
+                        return (RETURN_CODE)(0xBB00 + reply[1]);
                     }
                     return RETURN_CODE.RETURN_CODE_UNABLE_TO_PROCESS;
                 }
                 return ret;
             }
-            if (tmp.Length == 1 && tmp[0] == 0)
+            if (reply.Length == 1 && reply[0] == 0)
             {
                 return RETURN_CODE.RETURN_CODE_VALUE_NOT_FOUND;
             }
             int j = 0;
-            if (tmp.Length > 8 && tmp[8] == 0x33)
+            if (reply.Length > 8 && reply[8] == 0x33)
                 j = 1;
-            if (tmp != null && tmp.Length > 12 && tmp[11 + j] != 0)
+            if (reply != null && reply.Length > 12 && reply[11 + j] != 0)
             {
-                return Common.getIDGError(tmp[9], tmp[11 + j]);
+                return Common.getIDGError(reply[9], reply[11 + j]);
             }
             ret = RETURN_CODE.RETURN_CODE_SUCCESS;
-            response = tmp;
+            response = reply;
             return ret;
         }
 
