@@ -131,7 +131,7 @@ namespace IDTechSDK
             {
                 serial.ReadTimeout = 500;
                 serial.Open();
-                comm = new IDTechComm(type, DEVICE_INTERFACE_Types.INTERFACE_SERIAL, protocol, "", serial.BaseStream, serial, 0);
+                comm = new IDTechComm(type, DEVICE_INTERFACE_Types.INTERFACE_SERIAL, "", serial.BaseStream, serial, 0);
                 byte[] response = null;
                 if (comm.executeCommand(Common.grsiP2Command(0x18, 0x01), ref response, false, 1000) == RETURN_CODE.RETURN_CODE_SUCCESS
                     && response[0] == 'V' && response[11] == 0)
@@ -192,7 +192,7 @@ namespace IDTechSDK
                 if (device != null && comm == null && device.TryOpen(out stream))
                 {
                     stream.ReadTimeout = Timeout.Infinite;
-                    Profile.addComm(new IDTechComm(IDT_DEVICE_Types.IDT_DEVICE_KIOSKIII, DEVICE_INTERFACE_Types.INTERFACE_USB, DEVICE_PROTOCOL_Types.PROTOCOL_SPECTRUM_USB, "", stream, null, device.GetMaxOutputReportLength()));
+                    Profile.addComm(new IDTechComm(IDT_DEVICE_Types.IDT_DEVICE_KIOSKIII, DEVICE_INTERFACE_Types.INTERFACE_USB, "", stream, null, device.GetMaxOutputReportLength()));
                     raise(IDT_DEVICE_Types.IDT_DEVICE_KIOSKIII, DeviceState.CONNECT, null, null, RETURN_CODE.RETURN_CODE_SUCCESS);
                     if (_deviceType == IDT_DEVICE_Types.IDT_DEVICE_NONE)
                         setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_KIOSKIII, DEVICE_INTERFACE_Types.INTERFACE_USB, DEVICE_PROTOCOL_Types.PROTOCOL_SPECTRUM_USB, "");

@@ -22,7 +22,6 @@ namespace IDTechSDK
         static readonly byte[] vivoHeader = { (byte)'V', (byte)'i', (byte)'V', (byte)'O', (byte)'t', (byte)'e', (byte)'c', (byte)'h' };
         readonly IDT_DEVICE_Types deviceType;
         readonly DEVICE_INTERFACE_Types connection;
-        readonly DEVICE_PROTOCOL_Types protocol;
         readonly string ip;
         readonly Stream stream;
         readonly IDisposable owner;
@@ -37,11 +36,10 @@ namespace IDTechSDK
         /// reportLength is 0 for a byte stream (serial); for USB HID each report is a report-ID
         /// byte followed by reportLength - 1 bytes of frame.
         /// </summary>
-        public IDTechComm(IDT_DEVICE_Types deviceType, DEVICE_INTERFACE_Types connection, DEVICE_PROTOCOL_Types protocol, string ip, Stream stream, IDisposable owner, int reportLength)
+        public IDTechComm(IDT_DEVICE_Types deviceType, DEVICE_INTERFACE_Types connection, string ip, Stream stream, IDisposable owner, int reportLength)
         {
             this.deviceType = deviceType;
             this.connection = connection;
-            this.protocol = protocol;
             this.ip = ip ?? "";
             this.stream = stream;
             this.owner = owner;
@@ -52,7 +50,6 @@ namespace IDTechSDK
         }
 
         public DEVICE_INTERFACE_Types getDeviceConnection() { return connection; }
-        public DEVICE_PROTOCOL_Types getDeviceProtocol() { return protocol; }
         public IDT_DEVICE_Types getDeviceType() { return deviceType; }
         public string getIP() { return ip; }
         public bool isListeningForEMV() { return transactionPending; }
